@@ -1,0 +1,67 @@
+using System;
+
+namespace SharpStitch
+{
+    /// <summary>
+    /// An unexplored region queued during search. It holds the region, its subtree root, the pivot
+    /// whose split created it, and the squared distance from the target to the region.
+    /// </summary>
+    internal sealed class HREntry : IComparable
+    {
+        private double distSq;
+        private HyperRectangle hr;
+        private KDNode node;
+        private KDNode nodePivot;
+
+        public double DistanceSq
+        {
+            get
+            {
+                return this.distSq;
+            }
+        }
+        public HyperRectangle HyperRectangle
+        {
+            get
+            {
+                return this.hr;
+            }
+        }
+        public KDNode Node
+        {
+            get
+            {
+                return this.node;
+            }
+        }
+        public KDNode NodePivot
+        {
+            get
+            {
+                return this.nodePivot;
+            }
+        }
+
+        public HREntry(HyperRectangle hr, KDNode node, KDNode nodePivot, double distSq)
+        {
+            this.hr = hr;
+            this.node = node;
+            this.nodePivot = nodePivot;
+            this.distSq = distSq;
+        }
+
+        /// <summary>
+        /// Orders by ascending distance, so the closest queued region is taken first.
+        /// </summary>
+        public int CompareTo(object obj)
+        {
+            HREntry entry = (HREntry)obj;
+            if (this.distSq < entry.distSq)
+                return -1;
+            else if (this.distSq > entry.distSq)
+                return 1;
+            else
+                return 0;
+        }
+    }
+}
