@@ -47,10 +47,9 @@ namespace SharpStitch
 				y += p.Point2.Y - p.Point1.Y;
 			}
 
-			// Integer division truncates toward zero: a sum of 7 over 2 pairs gives 3, and -7
-			// gives -3.
-			c[0] = x/pairs.Length; // COEFF_A = 0
-			c[1] = y/pairs.Length; // COEFF_B = 1
+			// The mean offset: a sum of 7 over 2 pairs gives 3.5.
+			c[0] = (double)x/pairs.Length; // COEFF_A = 0
+			c[1] = (double)y/pairs.Length; // COEFF_B = 1
 
 			return true;
 		}
