@@ -50,11 +50,11 @@ namespace SharpStitch
 		protected ImageNode[] GetConnectedComponent(ImageNode startNode, ArrayList nodes, TransformType transformType)
 		{
 			ArrayList l = new ArrayList();
-			GetConnectedComponent(startNode, null, l, nodes, transformType);
+			GetConnectedComponent(startNode, null, null, l, nodes, transformType);
 			return (ImageNode[])l.ToArray(typeof(ImageNode));
 		}
 		
-		private void GetConnectedComponent(ImageNode currentNode, Transform lastTransform, ArrayList component, ArrayList nodes, TransformType transformType)
+		private void GetConnectedComponent(ImageNode currentNode, ImageNode parentNode, Transform lastTransform, ArrayList component, ArrayList nodes, TransformType transformType)
 		{
 			// The first node of a group gets the identity-like transform of the requested type and
 			// acts as the reference frame.
@@ -64,11 +64,9 @@ namespace SharpStitch
 			}
 			else
 			{
-				// Combine transforms
-				ImageNode lastNode = (ImageNode)component[component.Count - 1];
-				// Chains onto the node added last, which is the parent only when the recursion has
-				// not returned from a branch.
-				currentNode.Transform = lastNode.Transform.Add(lastTransform.Inverse());
+				// Combine transforms: the inverted link takes a point into the parent's frame, and
+				// the parent's transform takes it on into the panorama.
+				currentNode.Transform = lastTransform.Inverse().Add(parentNode.Transform);
 			}
 
 			component.Add(currentNode);
@@ -87,7 +85,7 @@ namespace SharpStitch
 			{
 				if (nodes.Contains(n.Node))
 				{
-					GetConnectedComponent(n.Node, n.Transform, component, nodes, transformType);
+					GetConnectedComponent(n.Node, currentNode, n.Transform, component, nodes, transformType);
 				}
 			}
 		}

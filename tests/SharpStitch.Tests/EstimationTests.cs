@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Drawing;
 using SharpStitch;
 using Xunit;
@@ -78,6 +79,58 @@ namespace SharpStitch.Tests
 			Assert.False(new RansacEstimator().EstimateTransform(null, ref filtered, new TranslationTransform(), ref error));
 			Assert.False(new RansacEstimator().EstimateTransform(withoutMatch, ref filtered, new ProjectiveTransform(), ref error));
 			Assert.True(new RansacEstimator().EstimateTransform(withoutMatch, ref filtered, new TranslationTransform(), ref error));
+		}
+
+		/// <summary>
+		/// Groups the nodes that the first one reaches, as the recognizers do.
+		/// </summary>
+		private sealed class ComponentRecognizer : Recognizer
+		{
+			public override ImageNode[][] Recognize(ImageNode[] nodes, IEstimator estimator, TransformType transformType)
+			{
+				return new ImageNode[][] { GetConnectedComponent(nodes[0], new ArrayList(nodes), transformType) };
+			}
+		}
+
+		private static void Link(ImageNode from, ImageNode to, double[] coefficients)
+		{
+			Transform transform = Transform.FromType(coefficients.Length == 2 ? TransformType.Translation : TransformType.Projective);
+			transform.Coefficients = coefficients;
+			NodeTransform link = new NodeTransform(to, new KeypointPair[0], transform);
+			if (from.NodeTransforms == null)
+				from.NodeTransforms = new NodeTransform[] { link };
+			else
+				from.NodeTransforms = new NodeTransform[] { from.NodeTransforms[0], link };
+		}
+
+		[Fact]
+		public void MiddleNodeChainsBothNeighboursOntoItself()
+		{
+			ImageNode middle = new ImageNode("m.png"), left = new ImageNode("l.png"), right = new ImageNode("r.png");
+			Link(middle, left, new double[] { -300, 0 });
+			Link(middle, right, new double[] { 300, 0 });
+
+			new ComponentRecognizer().Recognize(new ImageNode[] { middle, left, right }, null, TransformType.Translation);
+
+			Assert.Equal(new double[] { 300, 0 }, left.Transform.Coefficients);
+			Assert.Equal(new double[] { -300, 0 }, right.Transform.Coefficients);
+		}
+
+		[Fact]
+		public void ProjectiveChainPutsThirdNodeWhereBothLinksLead()
+		{
+			ImageNode a = new ImageNode("a.png"), b = new ImageNode("b.png"), c = new ImageNode("c.png");
+			Link(a, b, new double[] { 2, 0, 1, 0, 2, 0, 0, 0, 1 });
+			Link(b, c, new double[] { 1, 0.1, -20, 0, 1, 5, 1e-3, 0, 1 });
+
+			new ComponentRecognizer().Recognize(new ImageNode[] { a, b, c }, null, TransformType.Projective);
+
+			PointF inA = new PointF(30, 40);
+			PointF inB = a.NodeTransforms[0].Transform.TransformPoint(inA.X, inA.Y);
+			PointF inC = b.NodeTransforms[0].Transform.TransformPoint(inB.X, inB.Y);
+			PointF placed = c.Transform.TransformPoint(inC.X, inC.Y);
+			Assert.Equal(inA.X, placed.X, 3);
+			Assert.Equal(inA.Y, placed.Y, 3);
 		}
 	}
 }
