@@ -217,10 +217,10 @@ namespace SharpStitch
 		/// </summary>
 		public void SaveXML()
 		{
-			string directory	= System.IO.Path.GetDirectoryName(path) + System.IO.Path.DirectorySeparatorChar;
+			string directory	= System.IO.Path.GetDirectoryName(path);
 			string fileName		= System.IO.Path.GetFileNameWithoutExtension(path);
 
-			SaveXML(directory + fileName + EXTENSION);
+			SaveXML(System.IO.Path.Combine(directory, fileName + EXTENSION));
 		}
 
 		private PointF TransformForward(int x, int y)

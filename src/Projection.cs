@@ -33,6 +33,24 @@ namespace SharpStitch
 
 		#region Methods
 
+		/// <summary>
+		/// Creates the projection of the given type for an image; null for ProjectionType.None.
+		/// </summary>
+		public static Projection FromType(ProjectionType type, int imageWidth, int imageHeight, double f)
+		{
+			Projection projection = null;
+			switch (type)
+			{
+				case ProjectionType.Cylindrical:
+					projection = new CylindricalProjection(imageWidth, imageHeight, f);
+					break;
+				case ProjectionType.Spherical:
+					projection = new SphericalProjection(imageWidth, imageHeight, f);
+					break;
+			}
+			return projection;
+		}
+
 		public PointF TransformForward(float x, float y)
 		{
 			PointF p = TransformFwd(x - this.centerX, y - this.centerY);

@@ -74,10 +74,12 @@ namespace SharpStitch.Tests
 			}
 		}
 
-		[Fact]
-		public void ProjectionInverseUndoesForwardAndKeepsTheCentre()
+		[Theory]
+		[InlineData(ProjectionType.Spherical)]
+		[InlineData(ProjectionType.Cylindrical)]
+		public void ProjectionInverseUndoesForwardAndKeepsTheCentre(ProjectionType type)
 		{
-			Projection projection = new SphericalProjection(300, 200, 250);
+			Projection projection = Projection.FromType(type, 300, 200, 250);
 
 			PointF centre = projection.TransformForward(150, 100);
 			Assert.Equal(new PointF(150, 100), centre);
