@@ -110,7 +110,7 @@ namespace SharpStitch
                         {
                             for (int dx = -this.nonmaxRadius; dx <= this.nonmaxRadius; dx++)
                             {
-                                if (dx != dy && strength <= det[x + dx, y + dy])
+                                if ((dx != 0 || dy != 0) && strength <= det[x + dx, y + dy])
                                 {
                                     isMaximum = false;
                                     break;

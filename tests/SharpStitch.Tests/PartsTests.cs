@@ -6,7 +6,7 @@ using Xunit;
 namespace SharpStitch.Tests
 {
 	/// <summary>
-	/// The rule of each finder, blender and interpolator on its own.
+	/// The rule of each detector, finder, blender and interpolator on its own.
 	/// </summary>
 	public class PartsTests
 	{
@@ -20,6 +20,18 @@ namespace SharpStitch.Tests
 				node.Keypoints[i].FV = features[i];
 			}
 			return node;
+		}
+
+		[Fact]
+		public void SurfKeypointsAreMaximaOfTheirWindows()
+		{
+			SurfKeypointDetector detector = new SurfKeypointDetector();
+			Keypoint[] points = detector.GetPoints(Pictures.Draw(300, 240, 1));
+
+			Assert.NotEmpty(points);
+			foreach (Keypoint a in points)
+				foreach (Keypoint b in points)
+					Assert.True(a == b || Math.Max(Math.Abs(a.X - b.X), Math.Abs(a.Y - b.Y)) > detector.NonmaxRadius);
 		}
 
 		[Fact]
