@@ -315,10 +315,10 @@ namespace SharpStitch
 					writer.WriteAttributeString(XML_ATTR_Y, p.Y.ToString());
 					// Throws on an empty feature vector; the catch then silently leaves a
 					// truncated file.
-					System.Text.StringBuilder sb = new System.Text.StringBuilder(p.FV[0].ToString());
+					System.Text.StringBuilder sb = new System.Text.StringBuilder(p.FV[0].ToString("R"));
 					for (int i = 1; i < p.FV.Length; i++)
 					{
-						sb.Append(string.Format("{0}{1}", FV_SEPARATOR, p.FV[i]));
+						sb.Append(string.Format("{0}{1:R}", FV_SEPARATOR, p.FV[i]));
 					}
 					writer.WriteAttributeString(XML_ATTR_FV, sb.ToString());
 					writer.WriteEndElement();

@@ -49,6 +49,23 @@ namespace SharpStitch.Tests
 		}
 
 		[Fact]
+		public void KeypointFileReadsBackTheSameKeypoints()
+		{
+			ImageNode node = new ImageNode(Path.Combine(folder, "described.png"));
+			Keypoint keypoint = new Keypoint(12, 34);
+			keypoint.FV = new double[] { 1.0 / 3, -0.1 + 0.2, 0 };
+			node.Keypoints = new Keypoint[] { keypoint };
+
+			node.SaveXML();
+			ImageNode read = new ImageNode(Path.Combine(folder, "described.xml"));
+
+			Assert.Equal(node.Path, read.Path);
+			Assert.Equal(12, read.Keypoints[0].X);
+			Assert.Equal(34, read.Keypoints[0].Y);
+			Assert.Equal(keypoint.FV, read.Keypoints[0].FV);
+		}
+
+		[Fact]
 		public void ProjectiveEstimateRecoversHomographyFromNoisyPairs()
 		{
 			ProjectiveTransform truth = new ProjectiveTransform();
