@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using SharpStitch;
 using Xunit;
@@ -37,12 +36,7 @@ namespace SharpStitch.Tests
 		[Fact]
 		public void RgbaFileIsRefused()
 		{
-			string path = Path.Combine(folder, "rgba.png");
-			using (Bitmap bitmap = new Bitmap(4, 4, PixelFormat.Format32bppArgb))
-			{
-				bitmap.SetPixel(1, 1, Color.FromArgb(128, 10, 20, 30));
-				bitmap.Save(path, ImageFormat.Png);
-			}
+			string path = Pictures.SaveRgba(Path.Combine(folder, "rgba.png"));
 
 			Exception e = Assert.ThrowsAny<Exception>(() => new IImage(path));
 			Assert.Equal("Unsupported color format.", e.Message);

@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using SharpStitch;
 
@@ -78,6 +80,19 @@ namespace SharpStitch.Tests
 						view[c, x, y] = picture[c, sx, sy];
 				}
 			view.Save(path, false);
+			return path;
+		}
+
+		/// <summary>
+		/// Saves a small RGBA file with one half transparent pixel, which IImage refuses.
+		/// </summary>
+		public static string SaveRgba(string path)
+		{
+			using (Bitmap bitmap = new Bitmap(4, 4, PixelFormat.Format32bppArgb))
+			{
+				bitmap.SetPixel(1, 1, Color.FromArgb(128, 10, 20, 30));
+				bitmap.Save(path, ImageFormat.Png);
+			}
 			return path;
 		}
 

@@ -1,6 +1,4 @@
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using SharpStitch;
 using Xunit;
@@ -116,12 +114,7 @@ namespace SharpStitch.Tests
 		[Fact]
 		public void RgbaInputEndsInTheMessage()
 		{
-			string rgba = Path.Combine(folder, "rgba.png");
-			using (Bitmap bitmap = new Bitmap(40, 40, PixelFormat.Format32bppArgb))
-			{
-				bitmap.SetPixel(1, 1, Color.FromArgb(128, 10, 20, 30));
-				bitmap.Save(rgba, ImageFormat.Png);
-			}
+			string rgba = Pictures.SaveRgba(Path.Combine(folder, "rgba.png"));
 			StringWriter console = new StringWriter();
 			TextWriter previous = Console.Out;
 			Console.SetOut(console);
