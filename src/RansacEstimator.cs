@@ -7,13 +7,15 @@ namespace SharpStitch
 	/// <summary>
 	/// RANSAC estimator: fits the transform to random minimal samples of the pairs, keeps the
 	/// largest set of pairs that a sample's fit agrees with, and estimates the transform once more
-	/// from that set.
+	/// from that set. It draws samples until, with CONFIDENCE, one of them held nFit pairs of that
+	/// set, but no more than MAX_ROUNDS.
 	/// </summary>
 	public sealed class RansacEstimator : IEstimator
 	{
 		#region Fields
 
-		private const int ROUNDS					= 500;
+		private const int MAX_ROUNDS				= 50000;
+		private const double CONFIDENCE				= 0.99;	// that one sample held nFit inliers of the best set
 		private const double DISTANCE_TRESHOLD		= 3.0;	// pixels between mapped Point1 and Point2
 		private const int SEED						= 0;
 
@@ -43,7 +45,10 @@ namespace SharpStitch
 
 			ArrayList best = new ArrayList();
 			KeypointPair[] sample = new KeypointPair[nFit];
-			for (int round = 0; round < ROUNDS; round++)
+			double share = 0;	// of the pairs that the best set holds
+			// (1 - share^nFit)^round is the chance that no sample so far held nFit of its pairs:
+			// the same stop as after log(1 - CONFIDENCE) / log(1 - share^nFit) rounds.
+			for (int round = 0; round < MAX_ROUNDS && Math.Pow(1 - Math.Pow(share, nFit), round) > 1 - CONFIDENCE; round++)
 			{
 				// Partial shuffle: the first nFit places get distinct pairs.
 				for (int i = 0; i < nFit; i++)
@@ -64,7 +69,10 @@ namespace SharpStitch
 						inliers.Add(pair);
 
 				if (inliers.Count > best.Count)
+				{
 					best = inliers;
+					share = (double)best.Count / pairs.Length;
+				}
 			}
 
 			outputPairs = (KeypointPair[])best.ToArray(typeof(KeypointPair));

@@ -53,15 +53,16 @@ namespace SharpStitch.Tests
 		{
 			ProjectiveTransform truth = new ProjectiveTransform();
 			truth.Coefficients = new double[] { 0.9, 0.05, 40, -0.03, 1.1, -12, 3e-4, -2e-4, 1 };
-			KeypointPair[] pairs = MakePairs(truth, 30, 15);
+			// One pair in seven is right: one sample in about 3,200 holds four right pairs.
+			KeypointPair[] pairs = MakePairs(truth, 20, 120);
 			KeypointPair[] filtered = null;
 			double error = 0;
 			Transform transform = new ProjectiveTransform();
 
 			Assert.True(new RansacEstimator().EstimateTransform(pairs, ref filtered, transform, ref error));
 
-			Assert.Equal(30, filtered.Length);
-			Assert.All(filtered, pair => Assert.True(Array.IndexOf(pairs, pair) < 30));
+			Assert.Equal(20, filtered.Length);
+			Assert.All(filtered, pair => Assert.True(Array.IndexOf(pairs, pair) < 20));
 			PointF expected = truth.TransformPoint(150, 100);
 			PointF actual = transform.TransformPoint(150, 100);
 			Assert.Equal(expected.X, actual.X, 0);
