@@ -45,10 +45,10 @@ namespace SharpStitch
 
 			ArrayList best = new ArrayList();
 			KeypointPair[] sample = new KeypointPair[nFit];
-			double share = 0;	// of the pairs that the best set holds
-			// (1 - share^nFit)^round is the chance that no sample so far held nFit of its pairs:
-			// the same stop as after log(1 - CONFIDENCE) / log(1 - share^nFit) rounds.
-			for (int round = 0; round < MAX_ROUNDS && Math.Pow(1 - Math.Pow(share, nFit), round) > 1 - CONFIDENCE; round++)
+			// With w the share of the pairs that the best set holds, (1 - w^nFit)^round is the chance
+			// that no sample so far held nFit of them: the loop ends after
+			// log(1 - CONFIDENCE) / log(1 - w^nFit) rounds.
+			for (int round = 0; round < MAX_ROUNDS && Math.Pow(1 - Math.Pow((double)best.Count / pairs.Length, nFit), round) > 1 - CONFIDENCE; round++)
 			{
 				// Partial shuffle: the first nFit places get distinct pairs.
 				for (int i = 0; i < nFit; i++)
@@ -69,10 +69,7 @@ namespace SharpStitch
 						inliers.Add(pair);
 
 				if (inliers.Count > best.Count)
-				{
 					best = inliers;
-					share = (double)best.Count / pairs.Length;
-				}
 			}
 
 			outputPairs = (KeypointPair[])best.ToArray(typeof(KeypointPair));
