@@ -3,8 +3,9 @@ using System;
 namespace SharpStitch
 {
     /// <summary>
-    /// An unexplored region queued during search. It holds the region, its subtree root, the pivot
-    /// whose split created it, and the squared distance from the target to the region.
+    /// An unexplored region queued during search. It holds the region, its subtree root and that
+    /// root's depth, the pivot whose split created it, and the squared distance from the target to
+    /// the region.
     /// </summary>
     internal sealed class HREntry : IComparable
     {
@@ -12,6 +13,7 @@ namespace SharpStitch
         private HyperRectangle hr;
         private KDNode node;
         private KDNode nodePivot;
+        private int depth;
 
         public double DistanceSq
         {
@@ -41,11 +43,19 @@ namespace SharpStitch
                 return this.nodePivot;
             }
         }
+        public int Depth
+        {
+            get
+            {
+                return this.depth;
+            }
+        }
 
-        public HREntry(HyperRectangle hr, KDNode node, KDNode nodePivot, double distSq)
+        public HREntry(HyperRectangle hr, KDNode node, int depth, KDNode nodePivot, double distSq)
         {
             this.hr = hr;
             this.node = node;
+            this.depth = depth;
             this.nodePivot = nodePivot;
             this.distSq = distSq;
         }

@@ -30,7 +30,9 @@ namespace SharpStitch
             SortedLimitedList best = new SortedLimitedList(q);
             SortedLimitedList searchHr = new SortedLimitedList(searchSteps);
             double ignore = 0;
-            this.NearestNeighbor(this.root, 0, best, q, target, hr, Int32.MaxValue, ref ignore, searchHr, ref searchSteps);
+            // A tree built from no points has no root and finds nothing.
+            if (this.root != null)
+                this.NearestNeighbor(this.root, 0, best, q, target, hr, Int32.MaxValue, ref ignore, searchHr, ref searchSteps);
             KDPointCollection ret = new KDPointCollection();
             foreach (BestEntry be in best)
             {
@@ -112,7 +114,7 @@ namespace SharpStitch
 
             // Queued by the distance from the target to the region. searchHr keeps only the
             // searchSteps closest regions.
-            searchHr.Add(new HREntry(farHr, farNode, pivot, this.GetDistanceSq(farHr, target)));
+            searchHr.Add(new HREntry(farHr, farNode, depth + 1, pivot, this.GetDistanceSq(farHr, target)));
 
             if (nearNode == null)
             {
@@ -135,19 +137,21 @@ namespace SharpStitch
             }
 
             // Takes the closest queued region overall, which may belong to a different node than
-            // this one.
+            // this one and so lie at another depth.
+            int farDepth = depth + 1;
             if (searchHr.Count > 0)
             {
                 HREntry entry = (HREntry)searchHr[0];
                 searchHr.RemoveAt(0);
                 farHr = entry.HyperRectangle;
                 farNode = entry.Node;
+                farDepth = entry.Depth;
                 pivot = entry.NodePivot;
             }
 
             // searchSteps is shared by reference through the recursion, so the cap applies to the
             // whole query.
-            if (--searchSteps > 0 && this.HasIntersection(farHr, target, Math.Sqrt(maxDistSq)))
+            if (--searchSteps > 0 && this.HasIntersection(farHr, target, maxDistSq))
             {
                 double geoDistSq = this.GetSquaredDistance(pivot.Point, target);
 
@@ -166,7 +170,7 @@ namespace SharpStitch
                 }
                 else
                 {
-                    tempResult2 = NearestNeighbor(farNode, depth + 1, best, q, target, farHr, maxDistSq, ref farMinDistSq, searchHr, ref searchSteps);
+                    tempResult2 = NearestNeighbor(farNode, farDepth, best, q, target, farHr, maxDistSq, ref farMinDistSq, searchHr, ref searchSteps);
                 }
 
                 if (farMinDistSq < localMinDistSq)

@@ -75,7 +75,8 @@ namespace SharpStitch
 					// Every described point is paired with its single nearest neighbour, with no
 					// distance or ratio check.
 					kds = kd.NearestNeighbor(p1, 1, maxNodes);
-					pairsList.Add(new KeypointPair(p1, (Keypoint)(kds[0])));
+					if (kds.Count > 0)
+						pairsList.Add(new KeypointPair(p1, (Keypoint)(kds[0])));
 				}
 
 			return (KeypointPair[])pairsList.ToArray(typeof(KeypointPair));

@@ -76,6 +76,9 @@ namespace SharpStitch
 					continue;
 
 				KDPointCollection result = tree.NearestNeighbor(keypoint, 2, bbfMaxNodes);
+				// Without a second neighbour there is no ratio either.
+				if (result.Count < 2)
+					continue;
 
 				double distance1 = tree.GetSquaredDistance(keypoint, result[0]);
 				double distance2 = tree.GetSquaredDistance(keypoint, result[1]);

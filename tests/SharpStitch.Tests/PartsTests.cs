@@ -59,6 +59,39 @@ namespace SharpStitch.Tests
 			Assert.Same(node2.Keypoints[1], pairs[0].Point2);
 			Assert.Same(node2.Keypoints[0], pairs[1].Point2);
 			Assert.Null(new KDTreeCorrespondenceFinder().GetPairs(Node("c.png", (double[])null), node2));
+			Assert.Empty(new KDTreeCorrespondenceFinder().GetPairs(node1, Node("d.png")));
+		}
+
+		[Fact]
+		public void KDTreeWithEnoughStepsFindsTheNearestPoint()
+		{
+			Random random = new Random(4);
+			Keypoint[] points = new Keypoint[200];
+			KDPointCollection collection = new KDPointCollection();
+			for (int i = 0; i < points.Length; i++)
+			{
+				points[i] = new Keypoint(i, 0);
+				points[i].FV = new double[8];
+				for (int d = 0; d < 8; d++)
+					points[i].FV[d] = 10 * random.NextDouble();
+				collection.Add(points[i]);
+			}
+			KDTree tree = new KDTree(collection, 8);
+			Assert.Empty(new KDTree(new KDPointCollection(), 8).NearestNeighbor(points[0], 1, 1000));
+
+			for (int i = 0; i < 50; i++)
+			{
+				Keypoint target = new Keypoint(0, 0);
+				target.FV = new double[8];
+				for (int d = 0; d < 8; d++)
+					target.FV[d] = 10 * random.NextDouble();
+				KDPoint nearest = null;
+				foreach (Keypoint point in collection)
+					if (nearest == null || tree.GetSquaredDistance(target, point) < tree.GetSquaredDistance(target, nearest))
+						nearest = point;
+
+				Assert.Same(nearest, tree.NearestNeighbor(target, 1, 1000)[0]);
+			}
 		}
 
 		[Fact]
@@ -72,6 +105,7 @@ namespace SharpStitch.Tests
 			Assert.Single(pairs);
 			Assert.Same(node1.Keypoints[0], pairs[0].Point1);
 			Assert.Same(node2.Keypoints[0], pairs[0].Point2);
+			Assert.Empty(new KDTreeRejectCorrespondenceFinder().GetPairs(node1, Node("c.png")));
 		}
 
 		[Fact]

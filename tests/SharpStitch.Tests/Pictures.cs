@@ -98,7 +98,7 @@ namespace SharpStitch.Tests
 
 		/// <summary>
 		/// Mean difference, in 8-bit levels, between the image and the picture's part from (x, y)
-		/// on, where both have pixels.
+		/// on, where both have pixels; a negative x or y puts the picture that far into the image.
 		/// </summary>
 		public static double Difference(IImage image, IImage picture, int x, int y)
 		{
@@ -106,10 +106,10 @@ namespace SharpStitch.Tests
 			int height = Math.Min(image.Height, picture.Height - y);
 			double sum = 0;
 			for (int c = 0; c < 3; c++)
-				for (int j = 0; j < height; j++)
-					for (int i = 0; i < width; i++)
+				for (int j = Math.Max(0, -y); j < height; j++)
+					for (int i = Math.Max(0, -x); i < width; i++)
 						sum += Math.Abs(image[c, i, j] - picture[c, x + i, y + j]) / 256.0;
-			return sum / (3.0 * width * height);
+			return sum / (3.0 * (width - Math.Max(0, -x)) * (height - Math.Max(0, -y)));
 		}
 	}
 }

@@ -75,7 +75,13 @@ namespace SharpStitch.Tests
 			IImage panorama = new IImage(output);
 			Assert.InRange(panorama.Width, 439, 441);
 			Assert.False(File.Exists(Path.Combine(folder, "found_2.png")));
-			Assert.InRange(Pictures.Difference(panorama, picture, 0, 0), 0, 2);
+			// Bounds round outward, so a link that is a fraction of a pixel off a whole number
+			// leaves the picture one pixel in from the panorama's edge.
+			double difference = double.MaxValue;
+			for (int y = -1; y <= 0; y++)
+				for (int x = -1; x <= 0; x++)
+					difference = Math.Min(difference, Pictures.Difference(panorama, picture, x, y));
+			Assert.InRange(difference, 0, 2);
 		}
 
 		[Fact]
