@@ -22,10 +22,11 @@ namespace SharpStitch
 			double r	= 0;
 
 			// When x is a whole number floor equals ceiling, and dividing by x2 - x1 would be
-			// zero.
+			// zero: each row then gives its pixel in that column.
 			if (ix1 == ix2)
 			{
-				r1 = r2 = image[c, ix1, iy1];
+				r1 = image[c, ix1, iy1];
+				r2 = image[c, ix1, iy2];
 			}
 			else
 			{

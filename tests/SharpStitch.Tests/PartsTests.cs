@@ -221,6 +221,10 @@ namespace SharpStitch.Tests
 		public void BilinearInterpolatorWeighsByDistance()
 		{
 			Assert.Equal(2350, new BilinearInterpolator().GetValue(Ramp(), 0, 2.25f, 0));
+
+			IImage column = new IImage(1, 2, 1);
+			column[0, 0, 1] = 1000;
+			Assert.Equal(250, new BilinearInterpolator().GetValue(column, 0, 0, 0.25f));
 		}
 
 		[Fact]
