@@ -137,7 +137,12 @@ namespace SharpStitch
                                 point = simpleTransform.TransformInverse(point.X, point.Y);
 
                             matchCanvas[band][xOld, yOld] = canvas[band, left + xOld, top + yOld];
-                            matchImage[band][xOld, yOld] = interpolator.GetValue(image, band, point.X, point.Y);
+                            // Outside the image the canvas stands in for it, so that the blend
+                            // keeps the canvas there on both sides of the seam.
+                            if (point.X >= 0 && point.Y >= 0 && point.X < widthOut && point.Y < heightOut)
+                                matchImage[band][xOld, yOld] = interpolator.GetValue(image, band, point.X, point.Y);
+                            else
+                                matchImage[band][xOld, yOld] = matchCanvas[band][xOld, yOld];
                             xOld++;
                             xCanvas++;
                         }

@@ -184,22 +184,24 @@ namespace SharpStitch.Tests
 		[Fact]
 		public void PyramidBlenderTakesDetailFromCanvasLeftOfTheSeamAndFromImageRightOfIt()
 		{
-			IImage canvas = new IImage(64, 16, 4);
-			IImage striped = new IImage(40, 16, 3);
+			IImage canvas = new IImage(64, 32, 4);
+			IImage striped = new IImage(40, 32, 3);
 			IImage flat = new IImage(40, 16, 3);
 			for (int c = 0; c < 3; c++)
-				for (int y = 0; y < 16; y++)
+				for (int y = 0; y < 32; y++)
 					for (int x = 0; x < 40; x++)
 					{
 						striped[c, x, y] = (ushort)(20000 + 10000 * (x % 2));
-						flat[c, x, y] = 30000;
+						if (y < 16)
+							flat[c, x, y] = 30000;
 					}
 			Transform shift = new TranslationTransform();
 			shift.Coefficients = new double[] { -24, 0 };
 			HorizontalPyramidBlender blender = new HorizontalPyramidBlender();
 
-			blender.Blend(canvas, 0, 0, 0, 0, 39, 15, striped, null, new TranslationTransform(), new NearestNeighborInterpolator());
-			blender.Blend(canvas, 0, 0, 24, 0, 63, 15, flat, null, shift, new NearestNeighborInterpolator());
+			// The flat image's rectangle reaches below the image, over the striped one.
+			blender.Blend(canvas, 0, 0, 0, 0, 39, 31, striped, null, new TranslationTransform(), new NearestNeighborInterpolator());
+			blender.Blend(canvas, 0, 0, 24, 0, 63, 31, flat, null, shift, new NearestNeighborInterpolator());
 
 			// The overlap is x 24 to 39, with its seam at 31.
 			Assert.Equal(20000, canvas[0, 10, 8]);
@@ -207,6 +209,8 @@ namespace SharpStitch.Tests
 			Assert.InRange(Math.Abs(canvas[0, 36, 8] - canvas[0, 35, 8]), 0, 100);
 			Assert.Equal(30000, canvas[0, 50, 8]);
 			Assert.Equal(65535, canvas[3, 63, 15]);
+			Assert.InRange(Math.Abs(canvas[0, 36, 28] - canvas[0, 35, 28]), 9000, 11000);
+			Assert.Equal(0, canvas[3, 50, 28]);
 		}
 
 		private static IImage Ramp()
