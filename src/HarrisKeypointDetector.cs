@@ -77,7 +77,7 @@ namespace SharpStitch
 			float[,] harris = new float[input.Width, input.Height];
 
 			float temporal = 0;
-			int mgdx, mgdy, mgs;
+			long mgdx, mgdy, mgs;
 			mgdx = mgdy = mgs = 0;	// M = | mGdx, mGs; mGs, mGdy |
 
 			// Border pixels are skipped and stay zero, so the 8-neighbour test below never reads

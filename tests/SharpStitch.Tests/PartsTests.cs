@@ -35,6 +35,25 @@ namespace SharpStitch.Tests
 		}
 
 		[Fact]
+		public void HarrisKeypointsAreTheCornersOfABrightSquare()
+		{
+			IImage square = new IImage(60, 60, 3);
+			for (int c = 0; c < 3; c++)
+				for (int y = 20; y < 40; y++)
+					for (int x = 20; x < 40; x++)
+						square[c, x, y] = 65280;
+
+			Keypoint[] points = new HarrisKeypointDetector().GetPoints(square);
+
+			Assert.Equal(4, points.Length);
+			foreach (Keypoint point in points)
+			{
+				Assert.InRange(Math.Min(Math.Abs(point.X - 20), Math.Abs(point.X - 39)), 0, 2);
+				Assert.InRange(Math.Min(Math.Abs(point.Y - 20), Math.Abs(point.Y - 39)), 0, 2);
+			}
+		}
+
+		[Fact]
 		public void LinearFinderPairsNearestFeatures()
 		{
 			ImageNode node1 = Node("a.png", new double[] { 0, 0 }, new double[] { 1, 1 });
