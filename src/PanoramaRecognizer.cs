@@ -36,8 +36,8 @@ namespace SharpStitch
 			}
 
 			// The tree dimension comes from the first keypoint, so every feature vector must have
-			// that length and the first node needs keypoints.
-			KDTree tree = new KDTree(coll, nodes[0].Keypoints[0].FV.Length);
+			// that length.
+			KDTree tree = new KDTree(coll, ((Keypoint)coll[0]).FV.Length);
 
 			// Calculate K-Nearest Neighbors
 			Console.Write("  Matching features ({0} total) ", coll.Count);
@@ -79,9 +79,10 @@ namespace SharpStitch
 					{
 						foreach (Keypoint kp in k.Keypoints)
 						{
-							// Neighbours in the same image are counted too, so the image itself
-							// may rank among its candidates.
-							possibleMatches[kp.ImageIndex].Matches++;
+							// Neighbours in the same image are not counted, and below they give
+							// no pairs, so the image is never its own match.
+							if (kp.ImageIndex != imgindex)
+								possibleMatches[kp.ImageIndex].Matches++;
 						}
 					}
 				}
@@ -103,7 +104,7 @@ namespace SharpStitch
 						{
 							foreach (Keypoint kpp in kp.Keypoints)
 							{
-								if (kpp.ImageIndex == possibleMatch.ImageIndex)
+								if (kpp.ImageIndex == possibleMatch.ImageIndex && kpp.ImageIndex != imgindex)
 								{
 									pairs.Add(new KeypointPair(kp, kpp));
 								}
@@ -227,7 +228,7 @@ namespace SharpStitch
 
 				if (n.NodeTransforms == null)
 				{
-					for (int s = 0; s < 10; s++)
+					for (int s = 0; s < 10 && nodes[i].Keypoints.Length > 0; s++)
 					{
 						Keypoint k = nodes[i].Keypoints[rand.Next(nodes[i].Keypoints.Length)];
 						if (k.Keypoints != null)
@@ -261,6 +262,10 @@ namespace SharpStitch
 			}
 			graphics.Dispose();
 			bitmap.Save(name + ".png", System.Drawing.Imaging.ImageFormat.Png);
+			bitmap.Dispose();
+			foreach (Pen pen in pens)
+				pen.Dispose();
+			penMatch.Dispose();
 		}
 
 		private void DemoGetPosition(int size, int imageWidth, int imageHeight, int index, out int x, out int y)

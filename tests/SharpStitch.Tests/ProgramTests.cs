@@ -68,9 +68,12 @@ namespace SharpStitch.Tests
 		public void PanoramaRecognizerFindsThePanoramaAmongShuffledInputs()
 		{
 			string unrelated = Pictures.SaveWindow(Pictures.Draw(440, 240, 7), 70, 300, Path.Combine(folder, "unrelated.png"), 13);
+			// A black picture, first, has no keypoints.
+			string black = Path.Combine(folder, "black.png");
+			new IImage(300, 240, 3).Save(black, false);
 			string output = Path.Combine(folder, "found.png");
 
-			Assert.Equal(0, Program.Main(new string[] { "-r", "panorama", output, windows[2], unrelated, windows[0], windows[1] }));
+			Assert.Equal(0, Program.Main(new string[] { "-r", "panorama", output, black, windows[2], unrelated, windows[0], windows[1] }));
 
 			IImage panorama = new IImage(output);
 			Assert.InRange(panorama.Width, 439, 441);
