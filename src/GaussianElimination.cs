@@ -49,6 +49,9 @@ namespace SharpStitch
 				}
 			}
 
+			// The last pivot is not looked at above; zero there leaves no unique solution either.
+			if (mat[n-1,n-1] == 0.0f) return null;
+
 			x = new double[n];
 
 			for(i=n-1; i>=0; i--)

@@ -83,6 +83,16 @@ namespace SharpStitch.Tests
 				Assert.InRange(actual.X, expected.X - 1, expected.X + 1);
 				Assert.InRange(actual.Y, expected.Y - 1, expected.Y + 1);
 			}
+
+			// One point that goes to two places leaves the system without a solution.
+			KeypointPair[] twice =
+			{
+				new KeypointPair(new Keypoint(0, 1), new Keypoint(2, 2)),
+				new KeypointPair(new Keypoint(2, 0), new Keypoint(0, 1)),
+				new KeypointPair(new Keypoint(2, 0), new Keypoint(2, 0)),
+				new KeypointPair(new Keypoint(2, 2), new Keypoint(1, 2))
+			};
+			Assert.False(new ProjectiveTransform().Estimate(twice));
 		}
 
 		[Theory]
