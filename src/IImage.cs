@@ -91,12 +91,14 @@ namespace SharpStitch
 
 			if (FreeImage.GetColorType(bmp) != FREE_IMAGE_COLOR_TYPE.FIC_RGB)
 			{
+				FreeImage.Unload(bmp);
 				throw new Exception("Unsupported color format.");
 			}
 			
 			uint bpp = FreeImage.GetBPP(bmp);
 			if (bpp != 24 && bpp != 48 && bpp != 96)
 			{
+				FreeImage.Unload(bmp);
 				throw new Exception("Unsupported bit depth");
 			}
 			int width	= (int)FreeImage.GetWidth(bmp);
@@ -176,11 +178,11 @@ namespace SharpStitch
 						readerCache[3] = row[11];
 						b = BitConverter.ToSingle(readerCache, 0);
 						
-						// Floats are scaled so 1.0 maps to 65535; values outside 0..1 are not
+						// Floats are scaled so 1.0 maps to 65535; values outside 0..1 are
 						// clamped before the cast.
-						data[0][x, y] = (ushort)Math.Round(r * ushort.MaxValue);
-						data[1][x, y] = (ushort)Math.Round(g * ushort.MaxValue);
-						data[2][x, y] = (ushort)Math.Round(b * ushort.MaxValue);
+						data[0][x, y] = (ushort)Math.Round(Math.Min(Math.Max(r, 0), 1) * ushort.MaxValue);
+						data[1][x, y] = (ushort)Math.Round(Math.Min(Math.Max(g, 0), 1) * ushort.MaxValue);
+						data[2][x, y] = (ushort)Math.Round(Math.Min(Math.Max(b, 0), 1) * ushort.MaxValue);
 	
 						row += 12;
 					}

@@ -34,6 +34,24 @@ namespace SharpStitch.Tests
 		}
 
 		[Fact]
+		public void FloatFileReadsClampedToTheRange()
+		{
+			// A portable float map: a header, then little-endian floats, rows from the bottom.
+			string path = Path.Combine(folder, "float.pfm");
+			using (BinaryWriter writer = new BinaryWriter(File.Create(path)))
+			{
+				writer.Write(System.Text.Encoding.ASCII.GetBytes("PF\n2 1\n-1.0\n"));
+				foreach (float value in new float[] { 2, -0.5f, 0.5f, 1, 0, 0.25f })
+					writer.Write(value);
+			}
+
+			IImage read = new IImage(path);
+
+			Assert.Equal(new ushort[] { 65535, 0, 32768, 65535, 0, 16384 },
+				new ushort[] { read[0, 0, 0], read[1, 0, 0], read[2, 0, 0], read[0, 1, 0], read[1, 1, 0], read[2, 1, 0] });
+		}
+
+		[Fact]
 		public void RgbaFileIsRefused()
 		{
 			string path = Pictures.SaveRgba(Path.Combine(folder, "rgba.png"));
