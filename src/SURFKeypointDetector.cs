@@ -99,7 +99,8 @@ namespace SharpStitch
                 for (x = BORDER; x < width - BORDER; x++)
                 {
                     // Border cells of det are never written by Filter, so the scan stays inside
-                    // BORDER as well.
+                    // BORDER as well. A window wider than BORDER reads the edge cells instead of
+                    // the cells beyond them; being zero, they never beat a candidate.
                     strength = det[x, y];
                     if (strength >= this.treshold)
                     {
@@ -110,7 +111,7 @@ namespace SharpStitch
                         {
                             for (int dx = -this.nonmaxRadius; dx <= this.nonmaxRadius; dx++)
                             {
-                                if ((dx != 0 || dy != 0) && strength <= det[x + dx, y + dy])
+                                if ((dx != 0 || dy != 0) && strength <= det[Math.Min(Math.Max(x + dx, 0), width - 1), Math.Min(Math.Max(y + dy, 0), height - 1)])
                                 {
                                     isMaximum = false;
                                     break;

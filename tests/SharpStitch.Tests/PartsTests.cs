@@ -26,12 +26,17 @@ namespace SharpStitch.Tests
 		public void SurfKeypointsAreMaximaOfTheirWindows()
 		{
 			SurfKeypointDetector detector = new SurfKeypointDetector();
-			Keypoint[] points = detector.GetPoints(Pictures.Draw(300, 240, 1));
+			// The default radius, and the widest, which reaches past the border.
+			foreach (int radius in new int[] { 4, 10 })
+			{
+				detector.NonmaxRadius = radius;
+				Keypoint[] points = detector.GetPoints(Pictures.Draw(300, 240, 1));
 
-			Assert.NotEmpty(points);
-			foreach (Keypoint a in points)
-				foreach (Keypoint b in points)
-					Assert.True(a == b || Math.Max(Math.Abs(a.X - b.X), Math.Abs(a.Y - b.Y)) > detector.NonmaxRadius);
+				Assert.NotEmpty(points);
+				foreach (Keypoint a in points)
+					foreach (Keypoint b in points)
+						Assert.True(a == b || Math.Max(Math.Abs(a.X - b.X), Math.Abs(a.Y - b.Y)) > detector.NonmaxRadius);
+			}
 		}
 
 		[Fact]
