@@ -37,17 +37,19 @@ namespace SharpStitch
 			bool is_min_near = ((min+max)<(xStart+xEnd));
 			double slope = 0;
 			double factor = 0;
+			// Covered pixels in a single column still give the ramp one pixel's width.
+			int span = Math.Max(max-min, 1);
 			if (is_min_near)
 			{
 				// Example with min=10 and max=30: curr=(x-10)/20, which is 0 at x=10 and 1 at
 				// x=30.
-				slope = 1.0/(max-min);
-				factor = (double)(-min)/(max-min);
+				slope = 1.0/span;
+				factor = (double)(-min)/span;
 			}
 			else
 			{
-				slope = -1.0/(max-min);
-				factor = (double)(max)/(max-min);
+				slope = -1.0/span;
+				factor = (double)(max)/span;
 			}
 
 			double prev = 0;
