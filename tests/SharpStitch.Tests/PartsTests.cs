@@ -86,29 +86,28 @@ namespace SharpStitch.Tests
 			Assert.Empty(new KDTreeCorrespondenceFinder().GetPairs(node1, Node("d.png")));
 		}
 
+		private static Keypoint RandomPoint(Random random)
+		{
+			Keypoint point = new Keypoint(0, 0);
+			point.FV = new double[8];
+			for (int d = 0; d < 8; d++)
+				point.FV[d] = 10 * random.NextDouble();
+			return point;
+		}
+
 		[Fact]
 		public void KDTreeWithEnoughStepsFindsTheNearestPoint()
 		{
 			Random random = new Random(4);
-			Keypoint[] points = new Keypoint[200];
 			KDPointCollection collection = new KDPointCollection();
-			for (int i = 0; i < points.Length; i++)
-			{
-				points[i] = new Keypoint(i, 0);
-				points[i].FV = new double[8];
-				for (int d = 0; d < 8; d++)
-					points[i].FV[d] = 10 * random.NextDouble();
-				collection.Add(points[i]);
-			}
+			for (int i = 0; i < 200; i++)
+				collection.Add(RandomPoint(random));
 			KDTree tree = new KDTree(collection, 8);
-			Assert.Empty(new KDTree(new KDPointCollection(), 8).NearestNeighbor(points[0], 1, 1000));
+			Assert.Empty(new KDTree(new KDPointCollection(), 8).NearestNeighbor(collection[0], 1, 1000));
 
 			for (int i = 0; i < 50; i++)
 			{
-				Keypoint target = new Keypoint(0, 0);
-				target.FV = new double[8];
-				for (int d = 0; d < 8; d++)
-					target.FV[d] = 10 * random.NextDouble();
+				Keypoint target = RandomPoint(random);
 				KDPoint nearest = null;
 				foreach (Keypoint point in collection)
 					if (nearest == null || tree.GetSquaredDistance(target, point) < tree.GetSquaredDistance(target, nearest))
