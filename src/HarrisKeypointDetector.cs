@@ -44,39 +44,37 @@ namespace SharpStitch
 
 			Convolution conv = new Convolution();
 
-			// Vertical gradient kernel: the bottom row minus the top row.
-			int[,] kgracad = new int[,] {{-1, -1, -1}, {0, 0, 0}, {1, 1, 1}};
-			int[,] kgracade = new int[,] {{-1, 0, 1}, {-1, 0, 1}, {-1, 0, 1}};
+			// Horizontal gradient kernel: kernels are indexed [column, row], so this is the right
+			// column minus the left one.
+			int[,] kernelGradientX = new int[,] {{-1, -1, -1}, {0, 0, 0}, {1, 1, 1}};
+			int[,] kernelGradientY = new int[,] {{-1, 0, 1}, {-1, 0, 1}, {-1, 0, 1}};
 
 			// Box kernel of ones. The divisor 9 passed below turns it into a 3x3 average.
-			int[,] gausin = new int[,] {{1, 1, 1}, {1, 1, 1}, {1, 1, 1}};
+			int[,] kernelBox = new int[,] {{1, 1, 1}, {1, 1, 1}, {1, 1, 1}};
 
-			int[,] gracad = new int[input.Width, input.Height];
-			int[,] gracade = new int[input.Width, input.Height];
-			int[,] graaux = new int[input.Width, input.Height];
+			int[,] gradientXY = new int[input.Width, input.Height];
 
-			
-			gracad = conv.ConvolveArray(input, kgracad, 255);
-			gracade = conv.ConvolveArray(input, kgracade, 255);
+			int[,] gradientX = conv.ConvolveArray(input, kernelGradientX, 255);
+			int[,] gradientY = conv.ConvolveArray(input, kernelGradientY, 255);
 
 			for (int y=0; y<input.Height; y++)
 				for (int x=0; x<input.Width; x++)
 				{
 					// The cross product must be taken first, because the next two lines overwrite
-					// gracad and gracade with their squares.
-					graaux[x,y] = gracad[x,y]*gracade[x,y];
-					gracad[x,y] = gracad[x,y]*gracad[x,y];
-					gracade[x,y] = gracade[x,y]*gracade[x,y];
+					// gradientX and gradientY with their squares.
+					gradientXY[x,y] = gradientX[x,y]*gradientY[x,y];
+					gradientX[x,y] = gradientX[x,y]*gradientX[x,y];
+					gradientY[x,y] = gradientY[x,y]*gradientY[x,y];
 				}
 			// The products are smoothed after multiplying. Smoothing the gradients first and then
 			// squaring would give a different structure matrix.
-			gracad = conv.ConvolveArray(gracad, gausin, 9);
-			gracade = conv.ConvolveArray(gracade, gausin, 9);
-			graaux = conv.ConvolveArray(graaux, gausin, 9);
+			gradientX = conv.ConvolveArray(gradientX, kernelBox, 9);
+			gradientY = conv.ConvolveArray(gradientY, kernelBox, 9);
+			gradientXY = conv.ConvolveArray(gradientXY, kernelBox, 9);
 
 			float[,] harris = new float[input.Width, input.Height];
 
-			float temporal = 0;
+			float response = 0;
 			long mgdx, mgdy, mgs;
 			mgdx = mgdy = mgs = 0;	// M = | mGdx, mGs; mGs, mGdy |
 
@@ -85,14 +83,14 @@ namespace SharpStitch
 			for(int y=1;y<input.Height-1;y++)
 				for(int x=1;x<input.Width-1;x++)
 				{
-					mgdx = gracad[x,y];
-					mgdy = gracade[x,y];
-					mgs = graaux[x,y];
+					mgdx = gradientX[x,y];
+					mgdy = gradientY[x,y];
+					mgs = gradientXY[x,y];
 					// Corner response det(M) - k*trace(M)^2, built from the smoothed products.
-					temporal = mgdx*mgdy-mgs*mgs-k*((mgdx+mgdy)*(mgdx+mgdy));
+					response = mgdx*mgdy-mgs*mgs-k*((mgdx+mgdy)*(mgdx+mgdy));
 
-					if (temporal>treshold)
-						harris[x,y] = temporal;
+					if (response>treshold)
+						harris[x,y] = response;
 					else
 						harris[x,y] = 0;
 				}
