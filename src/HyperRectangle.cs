@@ -37,9 +37,9 @@ namespace SharpStitch
         /// </summary>
         public HyperRectangle Cut(int axis, double position)
         {
-            int _k = this.min.Length;
+            int k = this.min.Length;
             HyperRectangle newHr = (HyperRectangle)this.Clone();
-            for (int i = 0; i < _k; i++)
+            for (int i = 0; i < k; i++)
             {
                 newHr.min[i] = min[i];
                 newHr.max[i] = max[i];

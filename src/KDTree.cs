@@ -47,14 +47,14 @@ namespace SharpStitch
             if (point1 == null || point2 == null)
                 return Double.MaxValue;
 
-            double distance = 0;
-            double squareDist = 0;
+            double distSq = 0;
+            double gap = 0;
             for (int i = 0; i < this.k; i++)
             {
-                squareDist = (point1.GetDimension(i) - point2.GetDimension(i));
-                distance += squareDist * squareDist;
+                gap = (point1.GetDimension(i) - point2.GetDimension(i));
+                distSq += gap * gap;
             }
-            return distance;
+            return distSq;
         }
 
         private KDNode Create(KDPointCollection points, int depth)
@@ -224,9 +224,9 @@ namespace SharpStitch
         /// </summary>
         private double GetDistanceSq(HyperRectangle hr, KDPoint point)
         {
-            double dist = 0;
+            double nearest = 0;
             double distSq = 0;
-            double binParam = 0;
+            double gap = 0;
             double min = 0;
             double max = 0;
             double pointDim = 0;
@@ -235,21 +235,21 @@ namespace SharpStitch
                 pointDim = point.GetDimension(i);
                 min = hr.GetMin(i);
                 max = hr.GetMax(i);
-                dist = 0;
+                nearest = 0;
                 if (pointDim <= min)
                 {
-                    dist = min;
+                    nearest = min;
                 }
                 else if (pointDim < max)
                 {
-                    dist = pointDim;
+                    nearest = pointDim;
                 }
                 else
                 {
-                    dist = max;
+                    nearest = max;
                 }
-                binParam = (pointDim - dist);
-                distSq += binParam * binParam;
+                gap = (pointDim - nearest);
+                distSq += gap * gap;
             }
             return distSq;
         }
@@ -262,23 +262,23 @@ namespace SharpStitch
             double distSq = 0;
             for (int i = 0; i < this.k; i++)
             {
-                double tmp = 0;
+                double nearest = 0;
                 double p = point.GetDimension(i);
                 if (p <= hr.GetMin(i))
                 {
-                    tmp = hr.GetMin(i);
+                    nearest = hr.GetMin(i);
                 }
                 else if (p < hr.GetMax(i))
                 {
-                    tmp = p;
+                    nearest = p;
                 }
                 else
                 {
-                    tmp = hr.GetMax(i);
+                    nearest = hr.GetMax(i);
                 }
 
-                double a = (tmp - p);
-                distSq += a * a;
+                double gap = (nearest - p);
+                distSq += gap * gap;
             }
             return distSq <= radiusSq;
         }
