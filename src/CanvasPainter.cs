@@ -50,9 +50,9 @@ namespace SharpStitch
 
 			// Each 8-bit channel is scaled by 255 into the 16-bit range, so 255 becomes 65025
 			// rather than 65535.
-			ushort r = (ushort)(color.R * (ushort)255);
-			ushort g = (ushort)(color.G * (ushort)255);
-			ushort b = (ushort)(color.B * (ushort)255);
+			ushort r = (ushort)(color.R * 255);
+			ushort g = (ushort)(color.G * 255);
+			ushort b = (ushort)(color.B * 255);
 
 			for (int y = 0; y < this.canvas.Height; y++)
 				for (int x = 0; x < this.canvas.Width; x++)

@@ -24,7 +24,6 @@ namespace SharpStitch
 				// Rows are swapped only when the pivot is exactly zero.
 				if (mat[k,k] == 0.0f)
 				{
-					i = 0;
 					i = k+1;
 					for(; i<n; i++)
 						if (mat[i,k] != 0.0f)

@@ -109,7 +109,7 @@ namespace SharpStitch
 			
 			if (bpp == 24)
 			{
-				byte *row = (byte*)IntPtr.Zero.ToPointer();
+				byte *row = null;
 	
 				for (y = 0; y < height; y++)
 				{
@@ -128,7 +128,7 @@ namespace SharpStitch
 			}
 			else if (bpp == 48)
 			{
-				byte *row = (byte*)IntPtr.Zero.ToPointer();
+				byte *row = null;
 	
 				for (y = 0; y < height; y++)
 				{
@@ -152,7 +152,7 @@ namespace SharpStitch
 				float	g			= 0;
 				float	b			= 0;
 	
-				byte *row = (byte*)IntPtr.Zero.ToPointer();
+				byte *row = null;
 	
 				for (y = 0; y < height; y++)
 				{
@@ -221,7 +221,7 @@ namespace SharpStitch
 			int blue		= colBackground.B * 256;
 			double f		= 0;
 			double omf		= 0;
-			byte* row		= (byte*)IntPtr.Zero.ToPointer();
+			byte* row		= null;
 			
 			int v			= 0;
 			if (bpp48 == true)

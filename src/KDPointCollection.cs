@@ -2,7 +2,6 @@ namespace SharpStitch
 {
 	using System;
 	using System.Collections;
-	using System.Security.Permissions;
 
 	public class KDPointCollection : CollectionBase
 	{

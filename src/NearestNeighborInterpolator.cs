@@ -11,8 +11,8 @@ namespace SharpStitch
 		public override ushort GetValue(IImage image, int c, float x, float y)
 		{
 			// Math.Round rounds halves to even, so 2.5 becomes 2 and 3.5 becomes 4.
-			int ix = this.Clamp((int)Math.Round((double)x), image.Width);
-			int iy = this.Clamp((int)Math.Round((double)y), image.Height);
+			int ix = this.Clamp((int)Math.Round(x), image.Width);
+			int iy = this.Clamp((int)Math.Round(y), image.Height);
 			return image[c, ix, iy];
 		}
 		#endregion

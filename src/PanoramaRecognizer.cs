@@ -189,7 +189,7 @@ namespace SharpStitch
 		/// </summary>
 		private void DemoSaveNodes(ImageNode[] nodes, string name)
 		{
-			int size				= (int)Math.Ceiling(Math.Sqrt((double)nodes.Length));
+			int size				= (int)Math.Ceiling(Math.Sqrt(nodes.Length));
 			int imageWidth			= nodes[0].ImageWidth;
 			int imageHeight			= nodes[0].ImageHeight;
 			int x					= 0;

@@ -74,7 +74,6 @@ namespace SharpStitch
 
 				GaussianElimination elimination = new GaussianElimination();
 				double[] H = elimination.Solve(A);
-				elimination = null;
 
 				// A singular system leaves the zeroed coefficients and returns false.
 				if (H == null)
