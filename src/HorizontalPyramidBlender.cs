@@ -97,8 +97,8 @@ namespace SharpStitch
                 // xStart=100, xEnd=500 and overlap 100..200: 300 < 600, so the left half keeps the
                 // canvas and the right half takes the image.
                 bool keepInCanvas = (left + right) < (xStart + xEnd);
-                ushort leftAlpha = (ushort)(keepInCanvas ? 0 : 65535);
-                ushort rightAlpha = (ushort)(keepInCanvas ? 65535 : 0);
+                ushort leftAlpha = (ushort)(keepInCanvas ? 0 : ushort.MaxValue);
+                ushort rightAlpha = (ushort)(keepInCanvas ? ushort.MaxValue : 0);
 
                 // Setting alpha mask
                 for (int y = 0; y < matchHeight; y++)

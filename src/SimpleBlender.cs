@@ -33,7 +33,7 @@ namespace SharpStitch
 						canvas[0, x, y] = interpolator.GetValue(image, 0, pin.X, pin.Y);
 						canvas[1, x, y] = interpolator.GetValue(image, 1, pin.X, pin.Y);
 						canvas[2, x, y] = interpolator.GetValue(image, 2, pin.X, pin.Y);
-						canvas[3, x, y] = 65535;
+						canvas[3, x, y] = ushort.MaxValue;
 					}
 				}
 		}
