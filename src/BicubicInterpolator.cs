@@ -22,7 +22,7 @@ namespace SharpStitch
 		
 		private ushort GetCubicRow(IImage image, int c, int x, int y, double offset)
 		{
-			// Row # rest(y, height)
+			// Row y, mirrored into the image by Clamp
 			y = Clamp(y, image.Height);
 			// Values at r0, r1, r2, r3
 			ushort v0 = image[c, Clamp(x    , image.Width), y];
